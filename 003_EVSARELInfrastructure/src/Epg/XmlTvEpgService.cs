@@ -124,9 +124,8 @@ namespace EVSAREL.Infrastructure.Epg
                         string? id = xr.GetAttribute("id")?.Trim();
                         if (string.IsNullOrWhiteSpace(id))
                         {
-                            // A channel without an id cannot be referenced by programmes, so its
-                            // whole element is skipped.
-                            await xr.SkipAsync().ConfigureAwait(false);
+                            // A channel without an id cannot be referenced by programmes, so it is
+                            // passed over; its children match neither branch below.
                             continue;
                         }
 
@@ -181,7 +180,6 @@ namespace EVSAREL.Infrastructure.Epg
                         string? channel = xr.GetAttribute("channel")?.Trim();
                         if (string.IsNullOrWhiteSpace(channel))
                         {
-                            await xr.SkipAsync().ConfigureAwait(false);
                             continue;
                         }
 
@@ -196,7 +194,6 @@ namespace EVSAREL.Infrastructure.Epg
                         // assumption the queries rely on.
                         if (ts == default || te == default || te <= ts)
                         {
-                            await xr.SkipAsync().ConfigureAwait(false);
                             continue;
                         }
 
@@ -295,7 +292,7 @@ namespace EVSAREL.Infrastructure.Epg
             return Task.FromResult<IReadOnlyList<EpgProgram>>(filtered);
         }
 
-        public Task<(EpgProgram? now, EpgProgram? next)> GetNowNextAsync(
+        public Task<(EpgProgram? Now, EpgProgram? Next)> GetNowNextAsync(
             string channelId,
             DateTimeOffset at,
             CancellationToken ct = default)

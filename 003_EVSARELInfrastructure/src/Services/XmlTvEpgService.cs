@@ -215,7 +215,7 @@ namespace EVSAREL.Infrastructure.Services
             }
         }
 
-        public Task<(EpgProgram now, EpgProgram next)> GetNowNextAsync(
+        public Task<(EpgProgram Now, EpgProgram Next)> GetNowNextAsync(
             string channelId,
             DateTimeOffset at,
             CancellationToken ct = default)

@@ -1,4 +1,5 @@
 using EVSAREL.Core.Models.Playlists;
+using EVSAREL.Core.Models.Profiles;
 
 namespace EVSAREL.Core.Models.Settings;
 
@@ -7,5 +8,5 @@ namespace EVSAREL.Core.Models.Settings;
 /// </summary>
 public sealed class ProfileSettings
 {
-  public PlaylistSource? Playlist { get; set; }
+  public ProfilePlaylistSource? Playlist { get; set; }
 }
