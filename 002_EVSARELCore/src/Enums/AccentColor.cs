@@ -12,5 +12,6 @@ public enum AccentColor
   Purple,
   Yellow,
   Red,
-  Pink
+  Pink,
+  Gray
 }

@@ -8,5 +8,6 @@ public enum PlaylistSourceType
   M3U_Url,
   M3U_File,
   Xtream,
-  Stalker
+  Stalker,
+  None
 }

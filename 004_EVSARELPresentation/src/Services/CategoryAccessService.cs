@@ -20,7 +20,7 @@ public static class CategoryAccessService
         if (!ParentalPreferences.HasPin)
             return false;
 
-        var prompt = new PinPromptWindow("Locked category", categoryName, requireConfirmation: false)
+        var prompt = new PinPromptWindow("Locked category", categoryName, validateFormatOnly: false)
         {
             Owner = Application.Current?.MainWindow
         };
@@ -45,7 +45,7 @@ public static class CategoryAccessService
             return true;
         }
 
-        var prompt = new PinPromptWindow("Set parental PIN", "Secure 4–8 digit PIN", requireConfirmation: true)
+        var prompt = new PinPromptWindow("Set parental PIN", "Secure 4–8 digit PIN", validateFormatOnly: true)
         {
             Owner = Application.Current?.MainWindow
         };

@@ -20,13 +20,13 @@ public static class AccentManager {
     private static System.Windows.Media.Color ToColor(EVSAREL.Core.Enums.AccentColor accent) {
         return accent switch {
             EVSAREL.Core.Enums.AccentColor.Blue => ColorFromHex("#4F8CFF"),
-            EVSAREL.Core.Enums.AccentColor.Teal => ColorFromHex("#56CCF2"),
+            EVSAREL.Core.Enums.AccentColor.LightBlue => ColorFromHex("#56CCF2"),
             EVSAREL.Core.Enums.AccentColor.Green => ColorFromHex("#27AE60"),
-            EVSAREL.Core.Enums.AccentColor.Mint => ColorFromHex("#6FCF97"),
+            EVSAREL.Core.Enums.AccentColor.LightGreen => ColorFromHex("#6FCF97"),
             EVSAREL.Core.Enums.AccentColor.Purple => ColorFromHex("#9B51E0"),
-            EVSAREL.Core.Enums.AccentColor.Amber => ColorFromHex("#F2C94C"),
+            EVSAREL.Core.Enums.AccentColor.Yellow => ColorFromHex("#F2C94C"),
             EVSAREL.Core.Enums.AccentColor.Red => ColorFromHex("#EB5757"),
-            EVSAREL.Core.Enums.AccentColor.Magenta => ColorFromHex("#FF4FD8"),
+            EVSAREL.Core.Enums.AccentColor.Pink => ColorFromHex("#FF4FD8"),
             _ => ColorFromHex("#4F8CFF")
         };
     }

@@ -155,13 +155,13 @@ public static class ThemeManager {
         // colour for each accent; unknown values fall back to blue.
         return accent switch {
             EVSAREL.Core.Enums.AccentColor.Blue => FromHex("#4F8CFF"),
-            EVSAREL.Core.Enums.AccentColor.Teal => FromHex("#56CCF2"),
+            EVSAREL.Core.Enums.AccentColor.LightBlue => FromHex("#56CCF2"),
             EVSAREL.Core.Enums.AccentColor.Green => FromHex("#27AE60"),
-            EVSAREL.Core.Enums.AccentColor.Mint => FromHex("#6FCF97"),
+            EVSAREL.Core.Enums.AccentColor.LightGreen => FromHex("#6FCF97"),
             EVSAREL.Core.Enums.AccentColor.Purple => FromHex("#9B51E0"),
-            EVSAREL.Core.Enums.AccentColor.Amber => FromHex("#F2C94C"),
+            EVSAREL.Core.Enums.AccentColor.Yellow => FromHex("#F2C94C"),
             EVSAREL.Core.Enums.AccentColor.Red => FromHex("#EB5757"),
-            EVSAREL.Core.Enums.AccentColor.Magenta => FromHex("#FF4FD8"),
+            EVSAREL.Core.Enums.AccentColor.Pink => FromHex("#FF4FD8"),
             _ => FromHex("#4F8CFF")
         };
     }

@@ -54,7 +54,7 @@ namespace EVSAREL.Presentation.ViewModels.Favorites
             if (string.IsNullOrWhiteSpace(item.Url)) return;
 
             // Opens the single stream without starting playback.
-            _player.OpenSingle(item.Name, item.Url, autoplay: false, disableAfter: false);
+            _player.OpenSingle(item.Name, item.Url);
         }
 
         private void RemoveFav(FavoritesStore.FavoriteLiveItem item)

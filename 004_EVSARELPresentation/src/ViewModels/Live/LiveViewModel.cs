@@ -718,7 +718,7 @@ namespace EVSAREL.Presentation.ViewModels.Live
                     () => System.Windows.Application.Current.Dispatcher.Invoke(NextChannel),
                     () => System.Windows.Application.Current.Dispatcher.Invoke(PrevChannel),
                     true,
-                    restoreVideoSurface: () =>
+                    onClosed: () =>
                     {
                         try
                         {

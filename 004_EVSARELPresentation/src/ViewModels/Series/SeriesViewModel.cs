@@ -510,7 +510,7 @@ namespace EVSAREL.Presentation.ViewModels.Series
         {
             try
             {
-                _player.OpenSingle(episode.DisplayName, episode.Url, isSeriesEpisode: true);
+                _player.OpenSingle(episode.DisplayName, episode.Url, remember: true);
             }
             catch
             {

@@ -253,7 +253,8 @@ namespace EVSAREL.Presentation.ViewModels.Settings
             new ObservableCollection<PlaylistSourceType>
             {
                 PlaylistSourceType.None,
-                PlaylistSourceType.M3U,
+                PlaylistSourceType.M3U_Url,
+                PlaylistSourceType.M3U_File,
                 PlaylistSourceType.Xtream,
                 PlaylistSourceType.Stalker
             };

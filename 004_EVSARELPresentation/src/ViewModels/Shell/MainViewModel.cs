@@ -546,8 +546,6 @@ namespace EVSAREL.Presentation.ViewModels.Shell
             ShowAccountInfoCommand = new RelayCommand(() => ShowAccountInfoAsync());
             SignOutCommand = new RelayCommand(() => SignOutAsync());
 
-            // AsyncRelayCommand is not defined in this file, unlike RelayCommand, which is the
-            // private nested class at the bottom.
             ReloadPlaylistCommand = new AsyncRelayCommand(LoadPlaylistForActiveProfileAsync);
 
             ExitApplicationCommand = new RelayCommand(() => Application.Current?.Shutdown());
@@ -687,12 +685,12 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                 // IMPORTANT: source-specific only.
                 // XtreamUsername/XtreamPassword are not populated for M3U/Link profiles,
                 // so M3U must use M3U_Url/M3U_FilePath and LoadM3UAsync only.
-                if (src.SourceType == PlaylistSourceType.M3u_File ||
-                    src.SourceType == PlaylistSourceType.M3u_Link)
+                if (src.SourceType == PlaylistSourceType.M3U_File ||
+                    src.SourceType == PlaylistSourceType.M3U_Url)
                 {
                     // Only one field is read per type. A file profile uses M3U_FilePath only, and
                     // a link profile uses M3U_Url only.
-                    var m3uSource = src.SourceType == PlaylistSourceType.M3u_File
+                    var m3uSource = src.SourceType == PlaylistSourceType.M3U_File
                         ? src.M3U_FilePath
                         : src.M3U_Url;
 
@@ -770,7 +768,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                         xtreamEpg = BuildXtreamXmlTvUrl(server, user, pass);
                     }
 
-                    var items = await _playlistLoader.LoadXtreamAsync(server, user, pass);
+                    var items = await _playlistLoader.LoadXtreamAsync(server, user, pass, "");
                     _playlistContext.SetPlaylist(items, xtreamEpg);
 
                     // This runs after SetPlaylist, so the counts appear before the account call,
@@ -984,8 +982,8 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                                      && !string.IsNullOrWhiteSpace(pass);
                     }
                     else if (src != null &&
-                             (src.SourceType == EVSAREL.Core.Enums.PlaylistSourceType.M3u_Link ||
-                              src.SourceType == EVSAREL.Core.Enums.PlaylistSourceType.M3u_File))
+                             (src.SourceType == EVSAREL.Core.Enums.PlaylistSourceType.M3U_Url ||
+                              src.SourceType == EVSAREL.Core.Enums.PlaylistSourceType.M3U_File))
                     {
                         // When neither attempt succeeds, the outs are left empty and the provider
                         // is not called.
@@ -1073,9 +1071,9 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                 }
 
                 var w = new EVSAREL.Presentation.Views.Account.AccountInfoWindow(
-                    profileName: name,
+                    playlist: name,
                     status: status,
-                    expirationDate: expiration,
+                    expires: expiration,
                     daysLeft: daysLeft,
                     connections: connections,
                     username: username
@@ -1539,6 +1537,31 @@ namespace EVSAREL.Presentation.ViewModels.Shell
             /// </summary>
             public bool CanExecute(object? parameter) => true;
             public void Execute(object? parameter) => _execute();
+            public event EventHandler? CanExecuteChanged;
+        }
+
+        /// <summary>
+        /// Relay command for async work; it is disabled while a run is in progress, so runs do not
+        /// overlap.
+        /// </summary>
+        private sealed class AsyncRelayCommand : ICommand
+        {
+            private readonly Func<Task> _execute;
+            private bool _busy;
+            public AsyncRelayCommand(Func<Task> execute) => _execute = execute;
+            public bool CanExecute(object? parameter) => !_busy;
+            public async void Execute(object? parameter)
+            {
+                if (_busy) return;
+                _busy = true;
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+                try { await _execute(); }
+                finally
+                {
+                    _busy = false;
+                    CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+                }
+            }
             public event EventHandler? CanExecuteChanged;
         }
     }

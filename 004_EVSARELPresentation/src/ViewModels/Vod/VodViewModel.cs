@@ -113,7 +113,7 @@ namespace EVSAREL.Presentation.ViewModels.Vod
                 try
                 {
                     // Playback errors are ignored so a bad stream does not break the page.
-                    _player.OpenSingle(m.Name, m.Url, autoplay: true);
+                    _player.OpenSingle(m.Name, m.Url, remember: true);
                 }
                 catch
                 {

@@ -625,13 +625,13 @@ public partial class SettingsUtilityWindow : Window
     /// </summary>
     private void ApplyAndroidTheme(string id)
     {
-        _app.Theme = ThemeMode.Dark;
+        _app.Theme = EVSAREL.Core.Enums.ThemeMode.Dark;
         _app.Accent = id switch
         {
             "ocean" => AccentColor.Blue,
             "emerald" => AccentColor.Green,
             "ruby" => AccentColor.Pink,
-            "amber" => AccentColor.Orange,
+            "amber" => AccentColor.Yellow,
             "graphite" => AccentColor.Gray,
             _ => AccentColor.Purple
         };
