@@ -1,16 +1,6 @@
 namespace EVSAREL.Presentation.Views.Activation;
 
-public class DeviceActivationPanel : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
-    internal System.Windows.Controls.TextBlock DeviceIdText;
-    internal System.Windows.Controls.TextBlock DeviceKeyText;
-    internal System.Windows.Controls.TextBlock KeyHintText;
-    internal System.Windows.Controls.Border StatusBadge;
-    internal System.Windows.Controls.TextBlock StatusText;
-    internal System.Windows.Controls.TextBlock ExpiryText;
-    internal System.Windows.Controls.TextBlock MessageText;
-    internal System.Windows.Controls.Button RefreshButton;
-    private bool _contentLoaded;
-
+public partial class DeviceActivationPanel : System.Windows.Controls.UserControl {
     public DeviceActivationPanel() {
         InitializeComponent();
 
@@ -126,62 +116,6 @@ public class DeviceActivationPanel : System.Windows.Controls.UserControl, System
         } catch {
             MessageText.Text = "Open activation.example in your browser.";
             MessageText.Visibility = System.Windows.Visibility.Visible;
-        }
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
-    public void InitializeComponent() {
-        if (_contentLoaded) {
-            return;
-        }
-        _contentLoaded = true;
-        var resourceLocater = new System.Uri("/EVSAREL.Presentation;V1.11.13.0;component/views/activation/deviceactivationpanel.xaml", System.UriKind.Relative);
-        System.Windows.Application.LoadComponent(this, resourceLocater);
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-        switch (connectionId) {
-            case 1:
-                DeviceIdText = (System.Windows.Controls.TextBlock)target;
-                return;
-            case 2:
-                ((System.Windows.Controls.Button)target).Click += this.CopyDeviceId_Click;
-                return;
-            case 3:
-                DeviceKeyText = (System.Windows.Controls.TextBlock)target;
-                return;
-            case 4:
-                ((System.Windows.Controls.Button)target).Click += this.CopyDeviceKey_Click;
-                return;
-            case 5:
-                KeyHintText = (System.Windows.Controls.TextBlock)target;
-                return;
-            case 6:
-                StatusBadge = (System.Windows.Controls.Border)target;
-                return;
-            case 7:
-                StatusText = (System.Windows.Controls.TextBlock)target;
-                return;
-            case 8:
-                ExpiryText = (System.Windows.Controls.TextBlock)target;
-                return;
-            case 9:
-                MessageText = (System.Windows.Controls.TextBlock)target;
-                return;
-            case 10:
-                RefreshButton = (System.Windows.Controls.Button)target;
-                RefreshButton.Click += this.Refresh_Click;
-                return;
-            case 11:
-                ((System.Windows.Controls.Button)target).Click += this.ManageActivation_Click;
-                return;
-            default:
-                _contentLoaded = true;
-                return;
         }
     }
 }
