@@ -1,12 +1,6 @@
 namespace EVSAREL.Presentation.Views.CatchUp;
 
-public class CatchUpView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
-    internal System.Windows.Controls.ListBox CategoriesList;
-    internal System.Windows.Controls.ListBox ChannelsList;
-    internal System.Windows.Controls.ListBox DaysList;
-    internal System.Windows.Controls.ListBox ProgramsList;
-    private bool _contentLoaded;
-
+public partial class CatchUpView : System.Windows.Controls.UserControl {
     public CatchUpView() {
         InitializeComponent();
     }
@@ -145,49 +139,5 @@ public class CatchUpView : System.Windows.Controls.UserControl, System.Windows.M
                       e,
                       System.Windows.Input.Key.Up,
                       System.Windows.Input.Key.Down);
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
-    public void InitializeComponent() {
-        if (_contentLoaded) {
-            return;
-        }
-        _contentLoaded = true;
-        var resourceLocater = new System.Uri("/EVSAREL.Presentation;V1.11.13.0;component/views/catchup/catchupview.xaml", System.UriKind.Relative);
-        System.Windows.Application.LoadComponent(this, resourceLocater);
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-        switch (connectionId) {
-            case 1:
-                CategoriesList = (System.Windows.Controls.ListBox)target;
-                CategoriesList.PreviewKeyDown += this.Categories_PreviewKeyDown;
-                return;
-            case 2:
-                ChannelsList = (System.Windows.Controls.ListBox)target;
-                ChannelsList.PreviewKeyDown += this.Channels_PreviewKeyDown;
-                return;
-            case 3:
-                ((System.Windows.Controls.Button)target).Click += this.PreviousDay_Click;
-                return;
-            case 4:
-                DaysList = (System.Windows.Controls.ListBox)target;
-                DaysList.PreviewKeyDown += this.Days_PreviewKeyDown;
-                return;
-            case 5:
-                ((System.Windows.Controls.Button)target).Click += this.NextDay_Click;
-                return;
-            case 6:
-                ProgramsList = (System.Windows.Controls.ListBox)target;
-                ProgramsList.PreviewKeyDown += this.Programs_PreviewKeyDown;
-                return;
-            default:
-                _contentLoaded = true;
-                return;
-        }
     }
 }
