@@ -203,17 +203,18 @@ namespace EVSAREL.Infrastructure.Epg
                         if (!xr.IsEmptyElement)
                         {
                             using var sub = xr.ReadSubtree();
-                            while (await sub.ReadAsync().ConfigureAwait(false))
+                            // Reading an element's content already moves to the next node, so
+                            // the reader only advances itself when nothing was read.
+                            while (!sub.EOF)
                             {
-                                if (sub.NodeType != XmlNodeType.Element)
-                                    continue;
-
                                 // Each field keeps its last occurrence, so a programme with
                                 // several titles ends up with the last one.
-                                if (sub.Name.Equals("title", StringComparison.OrdinalIgnoreCase))
+                                if (sub.NodeType == XmlNodeType.Element && sub.Name.Equals("title", StringComparison.OrdinalIgnoreCase))
                                     title = (await sub.ReadElementContentAsStringAsync().ConfigureAwait(false))?.Trim() ?? "";
-                                if (sub.Name.Equals("desc", StringComparison.OrdinalIgnoreCase))
+                                else if (sub.NodeType == XmlNodeType.Element && sub.Name.Equals("desc", StringComparison.OrdinalIgnoreCase))
                                     desc = (await sub.ReadElementContentAsStringAsync().ConfigureAwait(false))?.Trim() ?? "";
+                                else
+                                    await sub.ReadAsync().ConfigureAwait(false);
                             }
                         }
 
