@@ -10,7 +10,7 @@ namespace EVSAREL.Presentation.Views.Epg;
 /// Loads programme data for one channel from IEpgService into now/next lines and a time-ordered
 /// list.
 /// </summary>
-public sealed class EpgPopupViewModel
+public sealed class EpgPopupViewModel : System.ComponentModel.INotifyPropertyChanged
 {
     private readonly IEpgService _epg;
     private readonly string _channelName;
@@ -108,7 +108,10 @@ public sealed class EpgPopupViewModel
     /// </summary>
     private static string Fmt(DateTimeOffset dt) => dt.ToLocalTime().ToString("HH:mm");
 
-    private void RaiseAllChanged() { }
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    // An empty name refreshes every binding: Status and the now/next lines change together.
+    private void RaiseAllChanged() => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
 
     public sealed class Row
     {
