@@ -320,7 +320,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<IPlaylistContextService, PlaylistContextService>();
         services.AddSingleton<INavigationService, NavigationService>();
         services.AddSingleton<IPlayerService, PlayerService>();
-        services.AddSingleton<IEpgService, XmlTvEpgService>();
+        services.AddSingleton<IEpgService, EVSAREL.Infrastructure.Epg.XmlTvEpgService>();
         // One HttpClient instance is shared by every consumer for the lifetime of the provider.
         services.AddSingleton(new HttpClient());
         services.AddSingleton<ITmdbService, TmdbService>();
