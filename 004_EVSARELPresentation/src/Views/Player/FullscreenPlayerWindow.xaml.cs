@@ -100,7 +100,6 @@ namespace EVSAREL.Presentation.Views.Player
                 case Key.PageDown: case Key.Down: RequestChannelPrev?.Invoke(); break;
                 case Key.Space: TogglePause(); break;
                 case Key.M: ToggleMute(); break;
-                case Key.F11: SetTrueFullscreen(!_isTrueFullscreen); break;
                 case Key.Escape:
                     if (ReturnToPreviewOnEscape) Close();
                     else if (_isTrueFullscreen) SetTrueFullscreen(false);
