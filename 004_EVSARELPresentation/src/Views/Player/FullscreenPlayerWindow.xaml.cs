@@ -112,9 +112,8 @@ namespace EVSAREL.Presentation.Views.Player
 
         private void Close_Click(object sender, RoutedEventArgs e)
         {
-            SaveProgress(final: true);
-            // The controller handles close-all (it detaches, stops and closes); without a listener
-            // the window just closes.
+            // The controller handles close-all (it detaches, which saves the final progress, then
+            // stops and closes); without a listener the window just closes, saving on closing.
             if (RequestCloseAll != null) RequestCloseAll.Invoke();
             else Close();
         }
@@ -188,7 +187,7 @@ namespace EVSAREL.Presentation.Views.Player
 
         /// <summary>
         /// Saves the history entry's position, duration and watched flag. A final save happens
-        /// once (Close button, Escape/close or DetachPlayerSurface, whichever comes first) and is
+        /// once (DetachPlayerSurface or closing, whichever comes first) and is
         /// skipped when the player no longer reports a position (already stopped).
         /// </summary>
         private void SaveProgress(bool final, bool ended = false)
