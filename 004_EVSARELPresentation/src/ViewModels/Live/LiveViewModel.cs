@@ -211,6 +211,7 @@ namespace EVSAREL.Presentation.ViewModels.Live
             {
                 if (ReferenceEquals(_selectedChannel, value)) return;
                 _selectedChannel = value;
+                EpgPopup.SetChannel(value?.TvgId, value?.Name);
                 OnPropertyChanged(nameof(SelectedChannel));
                 RaiseExtraCommands();
             }
@@ -227,6 +228,8 @@ namespace EVSAREL.Presentation.ViewModels.Live
                 OnPropertyChanged(nameof(PlayingChannel));
             }
         }
+
+        public EpgPopupViewModel EpgPopup { get; }
 
         public ICommand OpenFolderCommand { get; }
         public ICommand BackCommand { get; }
@@ -434,6 +437,7 @@ namespace EVSAREL.Presentation.ViewModels.Live
             _navigation = navigation ?? throw new ArgumentNullException(nameof(navigation));
             _player = player ?? throw new ArgumentNullException(nameof(player));
             _epg = epg ?? throw new ArgumentNullException(nameof(epg));
+            EpgPopup = new EpgPopupViewModel(_epg);
 
             try
             {
@@ -673,6 +677,7 @@ namespace EVSAREL.Presentation.ViewModels.Live
 
             _playingUrl = channel.Url;
             PlayingChannel = channel;
+            try { PreviewSurfaceAttachRequested?.Invoke(); } catch { }
 
             // Overlays are cleared before Play, again straight after it, and again at 120 ms and
             // 500 ms. Each pass targets the same player instance, so keep all four calls if the
