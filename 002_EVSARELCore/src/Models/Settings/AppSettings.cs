@@ -47,6 +47,14 @@ public sealed class AppSettings
 
   // Metadata
   public TmdbSettings Tmdb { get; set; } = new();
+
+  // Guide and player (the settings overlay)
+  public bool EpgAutoFromPanel { get; set; } = true;
+  public bool EpgUseFromM3UHeader { get; set; } = true;
+  public string EpgCustomUrl { get; set; } = "";
+  public bool AutoPlay { get; set; }
+  public int DefaultVolume { get; set; } = 80;
+  public PlayerStartupMode PlayerStartupMode { get; set; }
 }
 
 /// <summary>

@@ -653,9 +653,9 @@ namespace EVSAREL.Presentation.ViewModels.Settings
         }
 
         /// <summary>
-        /// Every property change saves the whole object. The three guide values are copied into
-        /// _appSettings here because their setters only hold them in fields. Saves are
-        /// fire-and-forget, so quick successive changes can overlap.
+        /// Every property change saves the fields this view model edits over the stored settings.
+        /// The three guide values are copied into _appSettings here because their setters only
+        /// hold them in fields. Saves are fire-and-forget, so quick successive changes can overlap.
         /// </summary>
         private async Task SaveAppSettingsAsync()
         {
@@ -665,7 +665,7 @@ namespace EVSAREL.Presentation.ViewModels.Settings
                 WriteSetting(_appSettings, "EpgUseFromM3UHeader", EpgUseFromM3UHeader);
                 WriteSetting(_appSettings, "EpgCustomUrl", EpgCustomUrl);
 
-                await _settingsService.SaveAppSettingsAsync(_appSettings);
+                await _settingsService.SaveAppSettingsAsync(await MergeIntoStoredAsync());
                 Status = $"Saved. Theme: {_appSettings.Theme} | Accent: {_appSettings.Accent} | Sidebar: {_appSettings.SidebarAccent}";
             }
             catch (Exception ex)
@@ -979,13 +979,33 @@ namespace EVSAREL.Presentation.ViewModels.Settings
                     WriteSetting(player, "PlayerStartupMode", StartupMode);
                 }
 
-                await _settingsService.SaveAppSettingsAsync(_appSettings);
+                await _settingsService.SaveAppSettingsAsync(await MergeIntoStoredAsync());
                 Status = $"Saved player. Startup: {StartupMode} | Volume: {DefaultVolume} | Autoplay: {AutoPlay}";
             }
             catch (Exception ex)
             {
                 Status = "Failed to save player settings: " + ex.Message;
             }
+        }
+
+        /// <summary>
+        /// Starts from the stored settings, so what the other settings sections saved (PIN,
+        /// categories, playback) is kept, and carries over only the fields this view model edits.
+        /// </summary>
+        private async Task<AppSettings> MergeIntoStoredAsync()
+        {
+            var stored = await _settingsService.LoadAppSettingsAsync() ?? new AppSettings();
+            stored.Theme = _appSettings.Theme;
+            stored.Accent = _appSettings.Accent;
+            stored.SidebarAccent = _appSettings.SidebarAccent;
+            stored.Tmdb = _appSettings.Tmdb;
+            stored.EpgAutoFromPanel = _appSettings.EpgAutoFromPanel;
+            stored.EpgUseFromM3UHeader = _appSettings.EpgUseFromM3UHeader;
+            stored.EpgCustomUrl = _appSettings.EpgCustomUrl;
+            stored.AutoPlay = _appSettings.AutoPlay;
+            stored.DefaultVolume = _appSettings.DefaultVolume;
+            stored.PlayerStartupMode = _appSettings.PlayerStartupMode;
+            return _appSettings = stored;
         }
 
         /// <summary>

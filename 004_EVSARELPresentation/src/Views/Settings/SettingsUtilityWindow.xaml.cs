@@ -149,7 +149,12 @@ public partial class SettingsUtilityWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        AccountsHost.Children.Add(view);
+        // The overlay has no header, so its own Close button stands above the view.
+        var close = ActionButton("Close");
+        close.HorizontalAlignment = HorizontalAlignment.Right;
+        close.Click += Close_Click;
+        DockPanel.SetDock(close, Dock.Top);
+        AccountsHost.Children.Add(new DockPanel { Children = { close, view } });
     }
 
     private void BuildEpg()
