@@ -53,7 +53,7 @@ namespace EVSAREL.Presentation.ViewModels.Favorites
             if (item is null) return;
             if (string.IsNullOrWhiteSpace(item.Url)) return;
 
-            // Opens the single stream without starting playback.
+            // Plays the stream at once; a live channel keeps no watch history, so remember stays off.
             _player.OpenSingle(item.Name, item.Url);
         }
 

@@ -664,6 +664,9 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                     return;
                 }
 
+                // Watch history is saved and listed under the context's active profile.
+                _services.GetRequiredService<IProfileContextService>().SetActiveProfile(activeId.Value);
+
                 var profile = await _profileService.GetProfileAsync(activeId.Value);
 
                 ActiveProfileName = profile?.Name ?? "";

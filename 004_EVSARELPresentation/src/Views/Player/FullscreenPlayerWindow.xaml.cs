@@ -1,5 +1,6 @@
 using EVSAREL.Core.Interfaces.Services;
 using EVSAREL.Presentation.Services;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.ComponentModel;
 using System.Windows;
@@ -54,7 +55,15 @@ namespace EVSAREL.Presentation.Views.Player
 
             // The media is often already playing when the window opens, so resume is tried once
             // the window is up as well as on the Playing event.
-            Loaded += (_, __) => { if (_mp.IsPlaying) TryResume(); UpdateControls(); };
+            Loaded += (_, __) => { if (_mp.IsPlaying) TryResume(); UpdateControls(); ApplyPictureMode(); };
+            // Any resize reapplies the picture mode (the Player & Stream setting) to the new size.
+            SizeChanged += (_, __) => ApplyPictureMode();
+        }
+
+        private void ApplyPictureMode()
+        {
+            // ActualWidth and ActualHeight are 0 before the first layout pass, hence the floor of 1.
+            try { VideoPictureMode.Apply(_mp, Math.Max(1d, Video.ActualWidth), Math.Max(1d, Video.ActualHeight)); } catch { }
         }
 
         public void SetEpgContext(IEpgService? epg, string? epgChannelId, string? channelName)
@@ -130,7 +139,13 @@ namespace EVSAREL.Presentation.Views.Player
 
         private void ToggleMute()
         {
-            try { _mp.Mute = !_mp.Mute; } catch { }
+            // PlayerService owns mute and volume: it saves them and re-applies them on every Playing.
+            try
+            {
+                var player = ServiceLocator.Current.GetRequiredService<IPlayerService>();
+                player.SetMute(!player.GetMute());
+            }
+            catch { }
             UpdateControls();
         }
 
