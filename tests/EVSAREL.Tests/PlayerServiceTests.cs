@@ -6,7 +6,7 @@ using Xunit;
 namespace EVSAREL.Tests;
 
 // PlayerService queues audio re-applies for about 1.3 s after Play; disposing before they ran
-// crashes the process, so a played instance is disposed only after a 2 s margin.
+// crashes the process, so a played instance is disposed only after a 2 s margin, or not at all.
 public class PlayerServiceTests
 {
     private static readonly string AudioFile = Path.Combine(
@@ -51,6 +51,28 @@ public class PlayerServiceTests
         player.Stop();
         Assert.False(player.IsPlaying());
         player.Dispose();
+    }
+
+    [Fact]
+    public async Task Play_and_stop_while_a_stream_reaches_playing_do_not_hang()
+    {
+        var uri = new Uri(WriteWav(5)).AbsoluteUri;
+        var player = new PlayerService();
+
+        // Each round stops or replaces the stream around the moment it starts playing.
+        var rounds = Task.Run(() =>
+        {
+            for (var i = 0; i < 40; i++)
+            {
+                player.Play(uri);
+                Thread.Sleep(i % 20 * 3);
+                if (i % 2 == 0) player.Stop();
+            }
+        });
+
+        await rounds.WaitAsync(TimeSpan.FromSeconds(30));
+        // Not disposed: the forty rounds' queued audio re-applies may not all have run yet.
+        player.Stop();
     }
 
     [Fact]

@@ -96,6 +96,7 @@ public class TmdbTests
 
     [Theory]
     [InlineData("The.Matrix.1999.1080p.BluRay.x264", "The Matrix", 1999)]
+    [InlineData("Heat.1995.720p.H.264.AAC", "Heat", 1995)]
     [InlineData("Friends 1x05 [EN] (Subs) multi", "Friends", null)]
     [InlineData("- Dune (2021) HEVC DTS", "Dune", 2021)]
     [InlineData("Apollo 13 1995 WEB-DL", "Apollo 13", 1995)]

@@ -12,9 +12,12 @@ public class XmlTvEpgTests
     private static string Prog(string channel, int fromHour, int toHour, string title) =>
         $"""<programme start="{Day.AddHours(fromHour):yyyyMMddHHmmss} +0000" stop="{Day.AddHours(toHour):yyyyMMddHHmmss} +0000" channel="{channel}"><title>{title}</title><desc>about {title}</desc></programme>""";
 
+    private static byte[] Document(string body) =>
+        Encoding.UTF8.GetBytes($"""<?xml version="1.0" encoding="UTF-8"?><tv>{body}</tv>""");
+
     private static async Task<XmlTvEpgService> LoadAsync(string body, bool gzip = false)
     {
-        var bytes = Encoding.UTF8.GetBytes($"""<?xml version="1.0" encoding="UTF-8"?><tv>{body}</tv>""");
+        var bytes = Document(body);
         if (gzip)
         {
             using var ms = new MemoryStream();
@@ -79,5 +82,25 @@ public class XmlTvEpgTests
 
         var p = Assert.Single(await epg.GetProgramsAsync("x", Day, Day.AddDays(1)));
         Assert.Equal(("Last", "d"), (p.Title, p.Description));
+    }
+
+    [Fact]
+    public async Task Cached_guide_service_keeps_every_channel_and_programme_child()
+    {
+        // Each display-name is followed directly by its channel's end tag, and each programme
+        // has several children with its title last.
+        var body = """<channel id="a"><display-name>A One</display-name></channel>"""
+            + """<channel id="b"><display-name>B One</display-name></channel>"""
+            + """<programme start="20260710180000 +0000" stop="20260710190000 +0000" channel="a"><desc>d</desc><category>c</category><title>A1</title></programme>"""
+            + """<programme start="20260710190000 +0000" stop="20260710200000 +0000" channel="a"><icon src="i"/><title>A2</title></programme>"""
+            + Prog("b", 18, 19, "B1");
+        using var server = new LoopbackServer(_ => (200, Document(body)));
+        var epg = new EVSAREL.Infrastructure.Services.XmlTvEpgService();
+        await epg.InitializeAsync(server.BaseUrl + "/guide.xml");
+
+        Assert.Equal(("a", "b"), (epg.ResolveChannelId(null!, "A One"), epg.ResolveChannelId(null!, "B One")));
+        var a = await epg.GetProgramsAsync("a", Day, Day.AddDays(1));
+        Assert.Equal([("A1", "d", "c"), ("A2", null, null)], a.Select(p => (p.Title, p.Description, p.Category)));
+        Assert.Equal(["B1"], (await epg.GetProgramsAsync("b", Day, Day.AddDays(1))).Select(p => p.Title));
     }
 }

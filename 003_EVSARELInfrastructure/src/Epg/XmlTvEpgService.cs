@@ -94,15 +94,15 @@ namespace EVSAREL.Infrastructure.Epg
             var channelIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var normalizedIdToId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            // CloseInput is false because the memory stream and gzip stream are disposed by their
-            // own using scopes. Ignoring the DTD lets documents that declare one still be read.
+            // CloseInput is true so the reader disposes the gzip stream; the memory stream has its
+            // own using scope. Ignoring the DTD lets documents that declare one still be read.
             var settings = new XmlReaderSettings
             {
                 Async = true,
                 DtdProcessing = DtdProcessing.Ignore,
                 IgnoreComments = true,
                 IgnoreWhitespace = true,
-                CloseInput = false
+                CloseInput = true
             };
 
             using (var xr = XmlReader.Create(decompressed, settings))
@@ -244,9 +244,13 @@ namespace EVSAREL.Infrastructure.Epg
                 kvp.Value.Sort((a, b) => a.Start.CompareTo(b.Start));
 
             // All four maps and the ready flag change inside one lock, so readers see either the
-            // old set or the new set.
+            // old set or the new set. A later call for another address has taken over, so its
+            // guide is the one kept.
             lock (_gate)
             {
+                if (!string.Equals(SourceUrl, epgUrl.Trim(), StringComparison.OrdinalIgnoreCase))
+                    return;
+
                 _programsByChannel.Clear();
                 foreach (var kvp in programsByChannel)
                     _programsByChannel[kvp.Key] = kvp.Value;

@@ -73,15 +73,16 @@ namespace EVSAREL.Infrastructure.Services
             try
             {
                 // The player may reset audio when playback actually starts, so the saved state is
-                // re-applied on every Playing event.
-                _mediaPlayer.Playing += (_, __) =>
+                // re-applied on every Playing event. That happens on the pool: the event's thread
+                // must not wait for the lock, whose holder may be waiting in Stop for that thread.
+                _mediaPlayer.Playing += (_, __) => ThreadPool.QueueUserWorkItem(_ =>
                 {
                     lock (_gate)
                     {
                         TryLoadPersistedAudioState_NoLock();
                         ReapplyAudioState_NoLock();
                     }
-                };
+                });
             }
             catch { }
         }

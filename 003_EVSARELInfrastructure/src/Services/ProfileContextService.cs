@@ -34,6 +34,9 @@ namespace EVSAREL.Infrastructure.Services
         {
             // Try load persisted active profile
             var persistedId = await _storage.LoadAsync<Guid?>(ActiveProfileKey);
+            // A profile the user selected meanwhile is kept.
+            if (ActiveProfileId.HasValue)
+                return;
             // A persisted id is used as-is; it is not checked against the current profile list.
             if (persistedId.HasValue)
             {

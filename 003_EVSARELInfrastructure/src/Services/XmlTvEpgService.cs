@@ -314,7 +314,7 @@ namespace EVSAREL.Infrastructure.Services
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             // ResponseHeadersRead lets the body stream in rather than being buffered by HttpClient
             // before this call returns.
-            var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
+            using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
                 .ConfigureAwait(false);
 
             resp.EnsureSuccessStatusCode();
@@ -396,14 +396,16 @@ namespace EVSAREL.Infrastructure.Services
                     {
                         while (await reader.ReadAsync().ConfigureAwait(false))
                         {
-                            if (reader.NodeType == XmlNodeType.Element && reader.Name == "display-name")
+                            // Reading the content already moves to the next node, so it is
+                            // looked at here before the loop reads on.
+                            while (reader.NodeType == XmlNodeType.Element && reader.Name == "display-name")
                             {
                                 string t = await reader.ReadElementContentAsStringAsync().ConfigureAwait(false);
                                 // If a channel has several display-name elements, the last one
                                 // wins.
                                 display = t;
                             }
-                            else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "channel")
+                            if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "channel")
                             {
                                 break;
                             }
@@ -451,7 +453,9 @@ namespace EVSAREL.Infrastructure.Services
                         {
                             ct.ThrowIfCancellationRequested();
 
-                            if (reader.NodeType == XmlNodeType.Element)
+                            // Reading or skipping a child already moves to the next node, so
+                            // that node is looked at before the loop reads on.
+                            while (reader.NodeType == XmlNodeType.Element)
                             {
                                 if (reader.Name == "title")
                                 {
@@ -474,7 +478,7 @@ namespace EVSAREL.Infrastructure.Services
                                     await reader.SkipAsync().ConfigureAwait(false);
                                 }
                             }
-                            else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "programme")
+                            if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "programme")
                             {
                                 break;
                             }

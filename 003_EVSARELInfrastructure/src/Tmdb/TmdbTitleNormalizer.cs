@@ -16,9 +16,10 @@ public static class TmdbTitleNormalizer
         new(@"(?<!\d)(19\d{2}|20\d{2})(?!\d)", RegexOptions.Compiled);
 
     // Слова/токены, которые почти всегда шумят при поиске: качество, кодеки, аудио, языки, теги релиза
+    // (применяется после замены точек на пробелы, поэтому "h.264" здесь уже "h 264")
     private static readonly Regex NoiseRegex = new(
         @"(?ix)
-            (\b(2160p|1080p|720p|480p|4k|uhd|hdr|dv|hevc|x265|x264|h\.?265|h\.?264|webrip|web\-dl|bluray|brrip|hdrip|dvdrip)\b)|
+            (\b(2160p|1080p|720p|480p|4k|uhd|hdr|dv|hevc|x265|x264|h\s?265|h\s?264|webrip|web\-dl|bluray|brrip|hdrip|dvdrip)\b)|
             (\b(aac|dts|ddp?|ac3|truehd|atmos)\b)|
             (\b(srt|sub|subs|sr|srb|eng|multi)\b)|
             (\[[^\]]*\])|(\([^\)]*\))",
