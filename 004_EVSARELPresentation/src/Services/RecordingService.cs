@@ -145,11 +145,15 @@ public sealed class RecordingService
         {
             lock (_gate)
             {
-                _cts?.Dispose();
-                _cts = null;
-                _recordingTask = null;
-                _activeChannelName = null;
-                _activeFilePath = null;
+                // A newer recording started after this one ended is left alone.
+                if (ReferenceEquals(_recordingTask, task))
+                {
+                    _cts?.Dispose();
+                    _cts = null;
+                    _recordingTask = null;
+                    _activeChannelName = null;
+                    _activeFilePath = null;
+                }
             }
         }
     }

@@ -3,6 +3,7 @@ using EVSAREL.Core.Models.Settings;
 using EVSAREL.Infrastructure.Services;
 using EVSAREL.Infrastructure.Settings;
 using EVSAREL.Infrastructure.Storage;
+using EVSAREL.Presentation.Services;
 using EVSAREL.Presentation.ViewModels.Settings;
 using Xunit;
 
@@ -39,5 +40,23 @@ public class SettingsOverlayTests
         Assert.Equal(("hash", "key"), (s.ParentalPinHash, s.Tmdb.ApiKey));
         Assert.Equal(["Adult"], s.HiddenCategories);
         Assert.Equal((35, true, PlayerStartupMode.Manual), (s.DefaultVolume, s.AutoPlay, s.PlayerStartupMode));
+    }
+}
+
+public class EpgSettingsTests
+{
+    [Fact]
+    public void Editing_or_clearing_the_custom_guide_address_shows_the_source_now_active()
+    {
+        var context = new PlaylistContextService();
+        context.SetPlaylist([], "http://127.0.0.1/provider.xml");
+        var vm = new EpgSettingsViewModel(new EVSAREL.Infrastructure.Epg.XmlTvEpgService(), context);
+        var shown = vm.ActiveSource;
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.ActiveSource)) shown = vm.ActiveSource; };
+
+        vm.CustomEpgUrl = "http://127.0.0.1/custom.xml";
+        Assert.Equal("http://127.0.0.1/custom.xml", shown);
+        vm.ClearCustomCommand.Execute(null);
+        Assert.Equal("http://127.0.0.1/provider.xml", shown);
     }
 }

@@ -252,8 +252,10 @@ namespace EVSAREL.Presentation.ViewModels.CatchUp
             Channels.Clear();
             Programs.Clear();
             // Bumping the version here makes any program load still in flight for the previous
-            // channel discard its result when it returns.
+            // channel discard its result when it returns. The selection is forgotten too, so the
+            // first channel below loads its programmes even when it was already selected.
             _programLoadVersion++;
+            _selectedChannel = null;
             IsLoadingPrograms = false;
 
             var category = SelectedCategory;
@@ -402,7 +404,8 @@ namespace EVSAREL.Presentation.ViewModels.CatchUp
                 foreach (var item in doc.RootElement.EnumerateArray())
                 {
                     var id = GetString(item, "category_id");
-                    var name = DecodeText(GetString(item, "category_name"));
+                    // Names are plain text; only programme texts come Base64-encoded.
+                    var name = GetString(item, "category_name")?.Trim();
                     if (!string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(name))
                         result[id] = name;
                 }
@@ -435,7 +438,7 @@ namespace EVSAREL.Presentation.ViewModels.CatchUp
 
                 var categoryId = GetString(item, "category_id") ?? "";
                 var match = FindPlaylistMatch(streamId);
-                var name = DecodeText(GetString(item, "name"));
+                var name = GetString(item, "name");
                 if (string.IsNullOrWhiteSpace(name))
                     name = match?.Name?.Trim() ?? "Channel " + streamId;
 

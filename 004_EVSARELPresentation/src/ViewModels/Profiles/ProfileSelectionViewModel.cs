@@ -17,6 +17,7 @@ namespace EVSAREL.Presentation.ViewModels.Profiles
     public sealed class ProfileSelectionViewModel : ViewModelBase
     {
         private readonly IProfileService _profileService;
+        private bool _isLoading;
 
         public ObservableCollection<UserProfile> Profiles { get; }
             = new ObservableCollection<UserProfile>();
@@ -58,6 +59,10 @@ namespace EVSAREL.Presentation.ViewModels.Profiles
 
         public async Task LoadAsync()
         {
+            // A load requested while one is running is ignored; that one lists the profiles, and
+            // a first profile is created only once.
+            if (_isLoading) return;
+            _isLoading = true;
             try
             {
                 // Clearing first means a failed reload leaves the list empty rather than showing
@@ -103,6 +108,10 @@ namespace EVSAREL.Presentation.ViewModels.Profiles
             catch (Exception ex)
             {
                 Status = "Failed to load profiles: " + ex.Message;
+            }
+            finally
+            {
+                _isLoading = false;
             }
         }
 

@@ -295,15 +295,15 @@ namespace EVSAREL.Presentation.ViewModels.Series
 
             IEnumerable<PlaylistItem> source = _seriesSource;
             var key = SelectedGroup?.Key ?? "all";
-            // Favourites are matched on the raw parsed name. BuildSeriesFolders keys on the
-            // substituted "(unknown series)" name, so an empty-name item can be filtered out here
-            // even when that folder is favourited.
+            // Favourites are matched on the folder name BuildSeriesFolders gives, so empty-name
+            // items count under a favourited "(unknown series)" folder.
             if (key == "favorites")
             {
                 source = source.Where(item =>
                 {
                     var info = ParseEpisodeInfo(item.Name);
-                    return _favoriteSeriesKeys.Contains(FavoriteSeriesKey(info.SeriesName));
+                    var seriesName = string.IsNullOrWhiteSpace(info.SeriesName) ? "(unknown series)" : info.SeriesName;
+                    return _favoriteSeriesKeys.Contains(FavoriteSeriesKey(seriesName));
                 });
             }
             else if (key.StartsWith("group:", StringComparison.OrdinalIgnoreCase))
@@ -437,6 +437,8 @@ namespace EVSAREL.Presentation.ViewModels.Series
             // must not stop the series from opening. ConfigureAwait(true) keeps the rest of the
             // method on the UI thread, which the observable collections below require.
             try { await EnsureTmdbForSeriesAsync(series, CancellationToken.None).ConfigureAwait(true); } catch { /* keep silent */ }
+            // Going back or opening another series meanwhile leaves this one unopened.
+            if (!ReferenceEquals(SelectedSeries, series)) return;
 
             var map = new Dictionary<int, SeasonFolder>();
             foreach (var item in series.Items)
@@ -512,8 +514,9 @@ namespace EVSAREL.Presentation.ViewModels.Series
             {
                 _player.OpenSingle(episode.DisplayName, episode.Url, remember: true);
             }
-            catch
+            catch (Exception ex)
             {
+                Status = "Could not play episode: " + ex.Message;
             }
         }
 

@@ -63,6 +63,7 @@ namespace EVSAREL.Presentation.ViewModels.Settings
                 _customEpgUrl = value;
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(EffectiveUrl));
+                OnPropertyChanged(nameof(ActiveSource));
             }
         }
 

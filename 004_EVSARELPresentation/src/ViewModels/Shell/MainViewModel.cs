@@ -58,6 +58,8 @@ namespace EVSAREL.Presentation.ViewModels.Shell
 
         private readonly LiveViewModel _homeLiveFeatures;
         private DateTime? _lastContentUpdate;
+        // Bumped by every playlist load, so an older load still waiting drops its result.
+        private int _playlistLoadVersion;
 
         // Guide opens from Live first, so remember where it opened from and return there.
         private ViewModelBase? _viewBeforeGuide;
@@ -650,6 +652,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
 
         private async Task LoadPlaylistForActiveProfileAsync()
         {
+            var version = ++_playlistLoadVersion;
             try
             {
                 var activeId = await _profileService.GetActiveProfileIdAsync();
@@ -721,6 +724,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                     }
 
                     var items = await _playlistLoader.LoadM3UAsync(pathOrUrl);
+                    if (version != _playlistLoadVersion) return;
                     _playlistContext.SetPlaylist(items, epgUrl);
 
                     // The order is link URL first, then the first channel URL that looks like
@@ -772,6 +776,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                     }
 
                     var items = await _playlistLoader.LoadXtreamAsync(server, user, pass, "");
+                    if (version != _playlistLoadVersion) return;
                     _playlistContext.SetPlaylist(items, xtreamEpg);
 
                     // This runs after SetPlaylist, so the counts appear before the account call,
@@ -801,6 +806,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                     }
 
                     var items = await _playlistLoader.LoadStalkerAsync(portal, mac);
+                    if (version != _playlistLoadVersion) return;
 
                     // An empty portal response is treated like bad credentials and sends the user
                     // to the account modal, instead of silently showing an empty list.
@@ -829,6 +835,9 @@ namespace EVSAREL.Presentation.ViewModels.Shell
             }
             catch
             {
+                // A newer load owns the context and status.
+                if (version != _playlistLoadVersion) return;
+
                 // Unexpected crash — don't leave old data running
                 try
                 {
@@ -1121,6 +1130,9 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                 // Null makes the "updated" texts read "Last updated: --". Clear has already raised
                 // PlaylistChanged, which stamped the time, so this line resets it afterwards.
                 _lastContentUpdate = null;
+                OnPropertyChanged(nameof(LiveUpdatedText));
+                OnPropertyChanged(nameof(MoviesUpdatedText));
+                OnPropertyChanged(nameof(SeriesUpdatedText));
                 ResetHomeAccountSummary();
 
                 // Navigate to HOME

@@ -87,6 +87,8 @@ public sealed class EpgPopupViewModel : System.ComponentModel.INotifyPropertyCha
         else
             NextLine = "(no next program)";
 
+        // Cleared again after the wait, so an overlapping load's rows are replaced, not doubled.
+        Items.Clear();
         // Rows are sorted by start time here, whatever order the service returned them in.
         foreach (var p in programs.OrderBy(p => p.Start))
         {

@@ -94,8 +94,8 @@ namespace EVSAREL.Presentation.Views.Live
 
             _dragRail = true;
             _railDownPos = e.GetPosition(OverlayRail);
-            // Rail drags are measured from the press point relative to the offset after the jump
-            // baseline captured here.
+            // Rail drags are measured from the press point relative to the offset after the jump;
+            // JumpToRailY replaces this baseline with the offset it jumps to.
             _startOffset = _channelsSv.VerticalOffset;
 
             OverlayRail.CaptureMouse();
@@ -148,7 +148,9 @@ namespace EVSAREL.Presentation.Views.Live
             double ratio = y / railH;
 
             ratio = Math.Max(0, Math.Min(1, ratio));
-            _channelsSv.ScrollToVerticalOffset(ratio * scrollH);
+            // The ScrollViewer applies the offset later, so the target is kept as the baseline.
+            _startOffset = ratio * scrollH;
+            _channelsSv.ScrollToVerticalOffset(_startOffset);
             UpdateThumb();
         }
 

@@ -225,6 +225,9 @@ public partial class LiveView : UserControl
 
                 _hostWindow.WindowStyle = WindowStyle.None;
                 _hostWindow.ResizeMode = ResizeMode.NoResize;
+                // Through Normal, so a window that was already maximized covers the whole screen
+                // under its new style.
+                _hostWindow.WindowState = WindowState.Normal;
                 _hostWindow.WindowState = WindowState.Maximized;
             }
 

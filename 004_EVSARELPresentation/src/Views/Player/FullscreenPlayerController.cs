@@ -51,7 +51,8 @@ namespace EVSAREL.Presentation.Views.Player
                 try
                 {
                     // When the same player is reopened it must survive the old window closing, so
-                    // it is only stopped for a different player.
+                    // it is only stopped for a different player that the old window was not told
+                    // to keep.
                     bool sameMedia = ReferenceEquals(_currentMp, mediaPlayer);
 
                     try
@@ -68,7 +69,7 @@ namespace EVSAREL.Presentation.Views.Player
                             _attachedNext = null;
                             _attachedPrev = null;
 
-                            if (!sameMedia)
+                            if (!sameMedia && !_preservePlayerOnClose)
                                 StopAndDisposeCurrentPlayer();
 
                             _window.Close();

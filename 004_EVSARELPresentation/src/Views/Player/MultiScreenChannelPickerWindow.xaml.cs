@@ -84,7 +84,11 @@ namespace EVSAREL.Presentation.Views.Player
 
             var filtered = cats.ToList();
 
+            // Replacing the source clears the selection through SelectionChanged, so the
+            // category is put back before it is checked below.
+            var previous = _selectedCategory;
             CategoriesListBox.ItemsSource = filtered;
+            _selectedCategory = previous;
 
             // An empty match clears the channel pane as well, so no stale channels stay
             // selectable.

@@ -108,9 +108,10 @@ namespace EVSAREL.Presentation.Views.Player
 
                 try { _media?.Dispose(); } catch { }
                 _media = null;
+                _currentUrl = null;
 
-                // A malformed URL throws here; the catch below then silences the player and leaves
-                // _currentUrl unchanged, so the same URL is tried again next time.
+                // A malformed URL throws here; the catch below then silences the player and, with
+                // _currentUrl cleared, the next call opens its URL anew.
                 _media = new Media(_vlc, new Uri(url));
                 _mp.Play(_media);
 

@@ -364,11 +364,11 @@ namespace EVSAREL.Presentation.Views.Player
             };
             _nativeSlotClickWatch.Tick += (_, __) =>
             {
-                if (!IsVisible || MultiViewPanel.Visibility != Visibility.Visible)
+                if (!IsVisible || !IsActive || MultiViewPanel.Visibility != Visibility.Visible)
                 {
-                    // The button state is still tracked while hidden or while the chooser is
-                    // shown. A press that started there is then not taken as a new press once the
-                    // grid appears.
+                    // The button state is still tracked while hidden, inactive (a click in the
+                    // maximized tile or another window) or while the chooser is shown. A press
+                    // that started there is then not taken as a new press once the grid appears.
                     _nativeLeftButtonDown = IsNativeLeftButtonDown();
                     return;
                 }
@@ -1016,6 +1016,8 @@ namespace EVSAREL.Presentation.Views.Player
             for (int i = 0; i < 4; i++)
             {
                 StopSlotMediaOnlyNoUi(i);
+                // A pending one-shot audio re-apply then finds the slot empty and skips it.
+                _slots[i].Channel = null;
                 try
                 {
                     _slots[i].View?.Dispose();
