@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text.Json;
 using EVSAREL.Infrastructure.Services;
 using Xunit;
@@ -6,7 +7,9 @@ using Xunit;
 namespace EVSAREL.Tests;
 
 // PlayerService queues audio re-applies for about 1.3 s after Play; disposing before they ran
-// crashes the process, so a played instance is disposed only after a 2 s margin, or not at all.
+// crashes the process, so a played instance is disposed only after a 2 s margin. A new libVLC
+// instance beside another one's audio calls has crashed it too: the "libVLC" classes run apart.
+[Collection("libVLC")]
 public class PlayerServiceTests
 {
     private static readonly string AudioFile = Path.Combine(
@@ -54,25 +57,30 @@ public class PlayerServiceTests
     }
 
     [Fact]
-    public async Task Play_and_stop_while_a_stream_reaches_playing_do_not_hang()
+    public async Task Stop_while_a_stream_reaches_playing_does_not_hang()
     {
         var uri = new Uri(WriteWav(5)).AbsoluteUri;
         var player = new PlayerService();
-
-        // Each round stops or replaces the stream around the moment it starts playing.
-        var rounds = Task.Run(() =>
+        var gate = typeof(PlayerService).GetField("_gate", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
+        using var held = new ManualResetEventSlim();
+        Task? stop = null;
+        // Just before the stream reports playing, on the player's own thread, a Stop call starts
+        // and holds the player's lock, as it does when the user stops at that moment.
+        player.MediaPlayer.LengthChanged += (_, _) =>
         {
-            for (var i = 0; i < 40; i++)
-            {
-                player.Play(uri);
-                Thread.Sleep(i % 20 * 3);
-                if (i % 2 == 0) player.Stop();
-            }
-        });
+            if (stop != null) return;
+            stop = Task.Run(() => { lock (gate) { held.Set(); Thread.Sleep(300); player.Stop(); } });
+            held.Wait();
+        };
 
-        await rounds.WaitAsync(TimeSpan.FromSeconds(30));
-        // Not disposed: the forty rounds' queued audio re-applies may not all have run yet.
-        player.Stop();
+        player.Play(uri);
+        var clock = Stopwatch.StartNew();
+        while (stop == null && clock.Elapsed < TimeSpan.FromSeconds(8)) await Task.Delay(20);
+        await stop!.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(player.IsPlaying());
+
+        await Task.Delay(2000);
+        player.Dispose();
     }
 
     [Fact]

@@ -75,10 +75,12 @@ namespace EVSAREL.Infrastructure.Services
                 // The player may reset audio when playback actually starts, so the saved state is
                 // re-applied on every Playing event. That happens on the pool: the event's thread
                 // must not wait for the lock, whose holder may be waiting in Stop for that thread.
+                // By then the player may have been disposed.
                 _mediaPlayer.Playing += (_, __) => ThreadPool.QueueUserWorkItem(_ =>
                 {
                     lock (_gate)
                     {
+                        if (Volatile.Read(ref _disposed) == 1) return;
                         TryLoadPersistedAudioState_NoLock();
                         ReapplyAudioState_NoLock();
                     }

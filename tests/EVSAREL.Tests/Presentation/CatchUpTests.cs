@@ -9,6 +9,7 @@ using Xunit;
 
 namespace EVSAREL.Tests;
 
+[Collection("libVLC")]
 public class CatchUpTests
 {
     private static async Task Until(Func<bool> condition)
