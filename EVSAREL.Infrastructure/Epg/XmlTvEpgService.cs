@@ -581,14 +581,14 @@ namespace EVSAREL.Infrastructure.Epg
 
                     // The sign applies to hours and minutes alike. For example, "-0530" gives
                     // -5:30, not -4:30.
-                    var of = new TimeSpan(sign * hours, sign * mins, 0);
-                    return new DateTimeOffset(naive, of).ToLocalTime();
+                    var offset = new TimeSpan(sign * hours, sign * mins, 0);
+                    return new DateTimeOffset(naive, offset).ToLocalTime();
                 }
             }
 
             // No explicit timezone: assume XMLTV time is already local.
-            var idOffset = TimeZoneInfo.Local.GetUtcOffset(naive);
-            return new DateTimeOffset(naive, idOffset);
+            var localOffset = TimeZoneInfo.Local.GetUtcOffset(naive);
+            return new DateTimeOffset(naive, localOffset);
         }
         /// <summary>
         /// "rest" captures anything after the digits, including the space before an offset, and is

@@ -561,7 +561,7 @@ namespace EVSAREL.Infrastructure.Services
                 "yyyyMMddHHmmss",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
-                out var dtYear))
+                out var parsedTime))
             {
                 // fallback: try DateTime.Parse
                 if (DateTime.TryParse(main, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var dt))
@@ -587,18 +587,18 @@ namespace EVSAREL.Infrastructure.Services
                             // The sign is applied to both hours and minutes, so "-0530" gives
                             // minus 5 h 30 min.
                             var ts = new TimeSpan(sign * oh, sign * om, 0);
-                            // dtYear has Utc kind after AdjustToUniversal, and DateTimeOffset
+                            // parsedTime has Utc kind after AdjustToUniversal, and DateTimeOffset
                             // throws for a Utc-kind time with a non-zero offset, so the kind is
                             // cleared first. The digits are read as local time at the offset:
                             // 18:00 at +0530 becomes 12:30 UTC.
-                            return new DateTimeOffset(DateTime.SpecifyKind(dtYear, DateTimeKind.Unspecified), ts).ToUniversalTime();
+                            return new DateTimeOffset(DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified), ts).ToUniversalTime();
                         }
                     }
                 }
             }
 
             // if no offset: treat as UTC
-            return new DateTimeOffset(dtYear, TimeSpan.Zero);
+            return new DateTimeOffset(parsedTime, TimeSpan.Zero);
         }
     }
 }
