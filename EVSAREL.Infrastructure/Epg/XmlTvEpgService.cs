@@ -16,7 +16,7 @@ using EVSAREL.Core.Models.Epg;
 namespace EVSAREL.Infrastructure.Epg
 {
     /// <summary>
-    /// Loads XMLTV EPG data into memory using a single live XMLReader stream.
+    /// Loads XMLTV EPG data into memory using a single live XmlReader stream.
     ///
     /// Matching strategy:
     /// - Primary: exact/normalized EPG id <=> M3U tvg-id.
