@@ -21,7 +21,7 @@ public sealed class TmdbService : ITmdbService
     /// </summary>
     private readonly ConcurrentDictionary<string, TmdbMovieInfo> _movieCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, TmdbSeriesInfo> _seriesCache = new(StringComparer.OrdinalIgnoreCase);
-    private readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
+    private readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public TmdbService(HttpClient http, ISettingsService settingsService)
     {
@@ -114,7 +114,7 @@ public sealed class TmdbService : ITmdbService
         if (!resp.IsSuccessStatusCode) return 0;
 
         var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        var parsed = JsonSerializer.Deserialize<TmdbSearchResponse<TmdbSearchMovieResult>>(json, _json);
+        var parsed = JsonSerializer.Deserialize<TmdbSearchResponse<TmdbSearchMovieResult>>(json, _jsonOptions);
         if (parsed?.Results == null || parsed.Results.Count == 0) return 0;
 
         // The first hit is taken as the match; an Id of 0 or below is treated by callers as not
@@ -131,7 +131,7 @@ public sealed class TmdbService : ITmdbService
         if (!resp.IsSuccessStatusCode) return null;
 
         var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        var dto = JsonSerializer.Deserialize<TmdbMovieDetailsDto>(json, _json);
+        var dto = JsonSerializer.Deserialize<TmdbMovieDetailsDto>(json, _jsonOptions);
         if (dto == null) return null;
 
         var info = new TmdbMovieInfo
@@ -178,7 +178,7 @@ public sealed class TmdbService : ITmdbService
         if (!resp.IsSuccessStatusCode) return 0;
 
         var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        var parsed = JsonSerializer.Deserialize<TmdbSearchResponse<TmdbSearchTvResult>>(json, _json);
+        var parsed = JsonSerializer.Deserialize<TmdbSearchResponse<TmdbSearchTvResult>>(json, _jsonOptions);
         if (parsed?.Results == null || parsed.Results.Count == 0) return 0;
 
         return parsed.Results[0].Id;
@@ -193,7 +193,7 @@ public sealed class TmdbService : ITmdbService
         if (!resp.IsSuccessStatusCode) return null;
 
         var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        var dto = JsonSerializer.Deserialize<TmdbTvDetailsDto>(json, _json);
+        var dto = JsonSerializer.Deserialize<TmdbTvDetailsDto>(json, _jsonOptions);
         if (dto == null) return null;
 
         var info = new TmdbSeriesInfo
