@@ -273,10 +273,10 @@ namespace EVSAREL.Infrastructure.Parsing
                     displayName = s;
             }
 
-            // ✅ Prefer "right of comma" as name, otherwise tvg-name
+            // Prefer "right of comma" as name, otherwise tvg-name
             var primaryName = !string.IsNullOrWhiteSpace(displayName) ? displayName : tvgName;
 
-            // ✅ Prefer tvg-name for EPG matching (tvg-id often shared by many channels)
+            // Prefer tvg-name for EPG matching (tvg-id often shared by many channels)
             var epgId = !string.IsNullOrWhiteSpace(tvgName) ? tvgName : displayName;
 
             // The fifth value returned is the guide id, not tvg-name itself, and the caller stores
