@@ -84,12 +84,12 @@ public partial class App : System.Windows.Application
         ServiceLocator.SetProvider(Services);
 
         // Without this, closing the activation dialog (the only window so far) would end the
-        // process before the main window exists. Only an explicit Shutdown ends the app until line
-        // 114.
+        // process before the main window exists. Only an explicit Shutdown ends the app until the
+        // main window is shown below.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         try
         {
-            // A failed check leaves Current as it was, and line 99 decides from that.
+            // A failed check leaves Current as it was, and activationReady below decides from that.
             await EVSAREL.Presentation.Services.Activation.DeviceActivationService.Instance.CheckAsync();
         }
         catch (Exception ex)
