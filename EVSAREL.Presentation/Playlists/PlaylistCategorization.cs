@@ -90,11 +90,11 @@ public static class PlaylistCategorization
         double seriesFraction = (double)seriesCount / total;
 
         // Matching ignores case, so the text is only trimmed, not lowered.
-        string groupLower = (groupName ?? "").Trim();
+        string group = (groupName ?? "").Trim();
         // A year in the group name counts as a movie signal, e.g. "Movies 2023".
-        bool groupSignalsVod = ContainsAny(groupLower, new[] { "vod", "movie", "movies", "film", "films", "cinema" })
-            || YearRegex.IsMatch(groupLower);
-        bool groupSignalsSeries = ContainsAny(groupLower, new[] { "series", "serije", "tv shows", "tvshow", "season", "sezona" });
+        bool groupSignalsVod = ContainsAny(group, new[] { "vod", "movie", "movies", "film", "films", "cinema" })
+            || YearRegex.IsMatch(group);
+        bool groupSignalsSeries = ContainsAny(group, new[] { "series", "serije", "tv shows", "tvshow", "season", "sezona" });
 
         // Series wins when its share is large, or moderate with an explicit group-name signal.
         if (seriesFraction >= 0.30 || (groupSignalsSeries && seriesFraction >= 0.15)) return PlaylistKind.Series;
