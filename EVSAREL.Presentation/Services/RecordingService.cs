@@ -234,8 +234,8 @@ public sealed class RecordingService
         {
         }
 
-        var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        return Path.Combine(userProfile, "BumPlayer", "Recordings");
+        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        return Path.Combine(documents, "BumPlayer", "Recordings");
     }
 
     /// <summary>
