@@ -1,12 +1,5 @@
 namespace EVSAREL.Presentation.Themes;
 
-public class ResourceDictionary : System.Windows.Controls.Control {
-    static ResourceDictionary() {
-        DefaultStyleKeyProperty.OverrideMetadata(
-            typeof(ResourceDictionary),
-            new System.Windows.FrameworkPropertyMetadata(typeof(ResourceDictionary)));
-    }
-}
 public static class ThemeManager {
     public static void ApplyTheme(EVSAREL.Core.Enums.ThemeMode theme) {
         System.Collections.ObjectModel.Collection<System.Windows.ResourceDictionary> merged =
