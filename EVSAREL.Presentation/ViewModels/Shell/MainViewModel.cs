@@ -346,7 +346,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
         public string SeriesUpdatedText => FormatLastUpdated();
 
         // ------------------------------
-        // NEW: Global Back proxy (talk to current page VM)
+        // Global Back proxy (talk to current page VM)
         // Reflection-based so MainViewModel does NOT need compile-time references to page VM types.
         // Works when a page VM exposes: public ICommand BackCommand { get; }
         // ------------------------------
@@ -369,7 +369,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
         public bool HasBackFromCurrent => BackFromCurrentCommand != null;
 
         // ------------------------------
-        // NEW: Proxy helpers
+        // Proxy helpers
         // ------------------------------
         private void RefreshShellProxies()
         {
