@@ -430,7 +430,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
             _playlistLoader = playlistLoader ?? throw new ArgumentNullException(nameof(playlistLoader));
             _playlistContext = playlistContext ?? throw new ArgumentNullException(nameof(playlistContext));
 
-            // ✅ IMPORTANT: keep Shell proxies updated whenever navigation changes
+            // IMPORTANT: keep Shell proxies updated whenever navigation changes
             _navigation.PropertyChanged += NavigationOnPropertyChanged;
 
             // Settings child VM
@@ -583,7 +583,7 @@ namespace EVSAREL.Presentation.ViewModels.Shell
                 IsLiveDrawerOpen = false;
             });
 
-            // ✅ Start HOME on boot (no network calls, just UI state)
+            // Start HOME on boot (no network calls, just UI state)
             RefreshHomeStats();
             ShowHome();
 
@@ -1430,10 +1430,10 @@ namespace EVSAREL.Presentation.ViewModels.Shell
             if (!IsLiveActive && !IsCatchUpActive)
                 IsLiveDrawerOpen = false;
 
-            // ✅ When navigating away, proxy current search text into newly active page (if supported)
+            // When navigating away, proxy current search text into newly active page (if supported)
             TryForwardSearchToCurrentVM(GlobalSearchText);
 
-            // ✅ Make Back button update immediately when page changes
+            // Make Back button update immediately when page changes
             RefreshShellProxies();
         }
 
