@@ -916,11 +916,11 @@ namespace EVSAREL.Presentation.ViewModels.Live
                 var epgChannelId = ResolveEpgChannelId(channel);
                 if (string.IsNullOrWhiteSpace(epgChannelId)) return;
 
-                var (now1, next1) = await _epg.GetNowNextAsync(epgChannelId, now);
+                var (nowProgram, nextProgram) = await _epg.GetNowNextAsync(epgChannelId, now);
 
-                channel.NowTitle = now1?.Title ?? "";
-                channel.NextTitle = next1?.Title ?? "";
-                channel.ProgressPercent = now1 != null ? CalcProgressPercent(now1, now) : 0;
+                channel.NowTitle = nowProgram?.Title ?? "";
+                channel.NextTitle = nextProgram?.Title ?? "";
+                channel.ProgressPercent = nowProgram != null ? CalcProgressPercent(nowProgram, now) : 0;
             }
             catch
             {
