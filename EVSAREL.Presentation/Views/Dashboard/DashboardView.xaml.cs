@@ -110,8 +110,7 @@ public partial class DashboardView : UserControl
             LiveTile.Background = Gradient(blue.Item1, blue.Item2);
             MoviesTile.Background = Gradient(purple.Item1, purple.Item2);
             SeriesTile.Background = Gradient(orange.Item1, orange.Item2);
-            var teal = Gradient(ColorFrom("#147F8A"), ColorFrom("#17536E"));
-            MultiScreenTile.Background = teal;
+            MultiScreenTile.Background = Gradient(ColorFrom("#147F8A"), ColorFrom("#17536E"));
             CatchUpTile.Background = Gradient(ColorFrom("#147F8A"), ColorFrom("#17536E"));
             RecordingsTile.Background = Gradient(ColorFrom("#147F8A"), ColorFrom("#17536E"));
         }

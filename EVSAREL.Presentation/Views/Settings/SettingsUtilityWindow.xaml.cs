@@ -159,8 +159,7 @@ public partial class SettingsUtilityWindow : Window
 
     private void BuildEpg()
     {
-        var view = new EpgSettingsView { Margin = new Thickness(0, 2, 0, 12) };
-        BodyPanel.Children.Add(view);
+        BodyPanel.Children.Add(new EpgSettingsView { Margin = new Thickness(0, 2, 0, 12) });
     }
 
     private void BuildGeneral()
