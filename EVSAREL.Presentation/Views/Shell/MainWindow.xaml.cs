@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using EVSAREL.Presentation.ViewModels.Shell;
 
 namespace EVSAREL.Presentation.Views.Shell;
