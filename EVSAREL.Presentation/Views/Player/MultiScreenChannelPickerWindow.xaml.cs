@@ -10,7 +10,7 @@ namespace EVSAREL.Presentation.Views.Player
     {
         private readonly List<LiveViewModel.ChannelItem> _allChannels;
 
-        // ✅ New category: show ALL channels
+        // Category: show ALL channels
         private const string AllChannelsCategory = "All Channels";
 
         public LiveViewModel.ChannelItem? SelectedChannel { get; private set; }
@@ -42,7 +42,7 @@ namespace EVSAREL.Presentation.Views.Player
         {
             _categoriesInM3uOrder.Clear();
 
-            // ✅ First entry is always All Channels
+            // First entry is always All Channels
             _categoriesInM3uOrder.Add(AllChannelsCategory);
 
             // Case-insensitive so "News" and "news" collapse into the first-seen spelling; seeding
@@ -125,7 +125,7 @@ namespace EVSAREL.Presentation.Views.Player
 
             var channelTerm = (ChannelSearchBox.Text ?? string.Empty).Trim();
 
-            // ✅ Show all channels under this category, in original M3U order
+            // Show all channels under this category, in original M3U order
             IEnumerable<LiveViewModel.ChannelItem> q =
                 string.Equals(category, AllChannelsCategory, StringComparison.OrdinalIgnoreCase)
                     ? _allChannels
