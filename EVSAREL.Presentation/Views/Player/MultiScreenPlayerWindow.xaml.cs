@@ -321,7 +321,7 @@ namespace EVSAREL.Presentation.Views.Player
                         // clamped value is written back to the slot.
                         int v = Math.Clamp((s.Volume <= 0) ? 100 : s.Volume, 1, 100);
                         s.Volume = v;
-                        s.Player.Volume = (int)v;
+                        s.Player.Volume = v;
                         s.Player.Mute = false;
                     }
                     else
