@@ -27,14 +27,14 @@ public sealed class VodDetailsViewModel : ViewModelBase
     {
         get
         {
-            var a = Year?.ToString() ?? "";
-            var b = Rating is not null ? $"⭐ {Rating:0.0}" : "";
-            var c = RuntimeMinutes is not null ? $"{RuntimeMinutes} min" : "";
+            var year = Year?.ToString() ?? "";
+            var rating = Rating is not null ? $"⭐ {Rating:0.0}" : "";
+            var runtime = RuntimeMinutes is not null ? $"{RuntimeMinutes} min" : "";
 
             var parts = new List<string>();
-            if (!string.IsNullOrWhiteSpace(a)) parts.Add(a);
-            if (!string.IsNullOrWhiteSpace(b)) parts.Add(b);
-            if (!string.IsNullOrWhiteSpace(c)) parts.Add(c);
+            if (!string.IsNullOrWhiteSpace(year)) parts.Add(year);
+            if (!string.IsNullOrWhiteSpace(rating)) parts.Add(rating);
+            if (!string.IsNullOrWhiteSpace(runtime)) parts.Add(runtime);
 
             return string.Join(" • ", parts);
         }
