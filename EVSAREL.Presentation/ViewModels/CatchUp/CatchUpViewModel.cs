@@ -300,9 +300,9 @@ namespace EVSAREL.Presentation.ViewModels.CatchUp
                 }
             }
 
-            if (TryExtractXtreamCredentials(source.M3U_Url, out var baseUrl, out var username2, out var password2))
+            if (TryExtractXtreamCredentials(source.M3U_Url, out var baseUrl, out var m3uUsername, out var m3uPassword))
             {
-                _baseUrl = baseUrl; _username = username2; _password = password2;
+                _baseUrl = baseUrl; _username = m3uUsername; _password = m3uPassword;
                 return true;
             }
 
