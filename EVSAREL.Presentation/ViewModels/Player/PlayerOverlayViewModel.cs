@@ -211,9 +211,9 @@ namespace EVSAREL.Presentation.ViewModels.Player
             }
         }
 
-        private static void Safe(Action a)
+        private static void Safe(Action action)
         {
-            try { a(); } catch { /* Ignore */ }
+            try { action(); } catch { /* Ignore */ }
         }
 
         private sealed class RelayCommand : ICommand
